@@ -1,0 +1,7 @@
+namespace CECommon;
+
+public enum CallbackStates
+{
+    ZonesApproved,
+    ProcessComplete
+}

@@ -1,0 +1,3 @@
+namespace CECommon.Structures;
+
+public record ProgressMessage(string Message, int? ProcessId = null);

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text.Json;
 using CECommon;
+using CECommon.Structures;
 using RestSharp;
 
 namespace CECallbacks;
@@ -17,7 +18,7 @@ public class CallBackHandler
     public void SendProcessNotification(Uri callbackUri,
         int processId,
         CallbackStates state,
-        IProgress<CECommon.Structures.ProgressMessage> progress)
+        IProgress<ProgressMessage> progress)
     {
         if (callbackUri == null) return;
         var retries = 0;
@@ -43,7 +44,7 @@ public class CallBackHandler
                     State = state.ToString(),
                     ZoneSelectionUrl = zoneSelectionURL
                 });
-                progress.Report(new CECommon.Structures.ProgressMessage($"Sending callback notification to {callbackUri}",
+                progress.Report(new ProgressMessage($"Sending callback notification to {callbackUri}",
                     processId));
                 var request = new RestRequest("", Method.Post);
                 request.AddParameter("application/json", jsonContent, ParameterType.RequestBody);
@@ -65,7 +66,7 @@ public class CallBackHandler
                 }
                 else
                 {
-                    progress.Report(new CECommon.Structures.ProgressMessage("Callback notification failed"));
+                    progress.Report(new ProgressMessage("Callback notification failed"));
                     retries = 4;
                 }
             }

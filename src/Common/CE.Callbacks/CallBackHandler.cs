@@ -31,7 +31,7 @@ public class CallBackHandler
                 break;
             case CallbackStates.ProcessComplete:
                 zoneSelectionURL = new Uri(Global.ApiBaseUrl,
-                    $$"""processes/{{processId}}/download""").ToString();
+                    $"processes/{processId}/download").ToString();
                 break;
         }
         while (retries < 4)

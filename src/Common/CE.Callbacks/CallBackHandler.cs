@@ -57,7 +57,7 @@ public class CallBackHandler
 
                 break;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 if (retries < 3)
                 {
